@@ -346,6 +346,7 @@ namespace PalWorldSettingsDesktop
 
         private void BindRows(IEnumerable<SettingRow> source)
         {
+            bindingSource.DataSource = null;
             bindingSource.DataSource = new BindingList<SettingRow>(source.ToList());
             grid.DataSource = bindingSource;
             ConfigureValueCells();
