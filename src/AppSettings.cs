@@ -24,7 +24,7 @@ namespace PalWorldSettingsDesktop
         {
             var remembered = File.Exists(FilePath) ? File.ReadAllText(FilePath, Encoding.UTF8).Trim() : string.Empty;
             return remembered.Length == 0
-                ? new AppSettings { ConfigPath = EditorFormDefaultPath.Value, IsFirstRun = true }
+                ? new AppSettings { ConfigPath = DefaultConfigPath.Value, IsFirstRun = true }
                 : new AppSettings { ConfigPath = remembered, IsFirstRun = false };
         }
 
@@ -35,7 +35,7 @@ namespace PalWorldSettingsDesktop
         }
     }
 
-    internal static class EditorFormDefaultPath
+    internal static class DefaultConfigPath
     {
         public static string Value
         {

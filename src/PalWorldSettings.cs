@@ -562,7 +562,7 @@ namespace PalWorldSettingsDesktop
 
         private void RestoreDefaultPath()
         {
-            currentConfigPath = EditorFormDefaultPath.Value;
+            currentConfigPath = DefaultConfigPath.Value;
             SaveCurrentConfigPath();
             ReloadConfig();
             ShowToast("已恢复默认路径");

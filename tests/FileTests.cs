@@ -50,7 +50,7 @@ namespace PalWorldSettingsDesktop.Tests
         {
             var first = AppSettings.Load();
             Assert.True(first.IsFirstRun);
-            Assert.Equal(EditorFormDefaultPath.Value, first.ConfigPath);
+            Assert.Equal(DefaultConfigPath.Value, first.ConfigPath);
             Assert.EndsWith(Path.Combine("Pal", "Saved", "Config", "WindowsServer", "PalWorldSettings.ini"), first.ConfigPath);
 
             var chosen = Path.Combine(ConfigHome.Root, "server", "PalWorldSettings.ini");
