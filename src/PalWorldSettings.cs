@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -185,7 +184,7 @@ namespace PalWorldSettingsDesktop
             toastLabel.Height = 34;
             toastLabel.Width = 280;
             toastLabel.Padding = new Padding(12, 8, 12, 6);
-            toastLabel.BackColor = Color.FromArgb(23, 32, 51);
+            toastLabel.BackColor = ink;
             toastLabel.ForeColor = Color.White;
             toastLabel.TextAlign = ContentAlignment.MiddleLeft;
             toastTimer.Interval = 2600;
